@@ -440,7 +440,7 @@ namespace ExcelFileType
                 {
                     ((IRegionFormatable)region).Bold = style.GetFont().IsBold;
                     ((IRegionFormatable)region).Italic = style.GetFont().IsItalic;
-                    ((IRegionFormatable)region).Underline = style.GetFont().Underline != (byte)FontUnderlineType.None;
+                    ((IRegionFormatable)region).Underline = style.GetFont().Underline != FontUnderlineType.None;
                 }
 
                 XSSFColor color = style.GetFont().GetXSSFColor();
@@ -454,7 +454,7 @@ namespace ExcelFileType
                 }
 
                 // Any fill pattern is treated as a solid fill of the foreground colour.
-                if (style.FillPattern != FillPatternType.NoFill)
+                if (style.FillPattern != FillPattern.NoFill)
                 {
                     byte[] rgb = style.FillForegroundXSSFColor.GetRgb();
                     region.BackColor = Color.FromArgb(rgb[0], rgb[1], rgb[2]);
@@ -467,7 +467,7 @@ namespace ExcelFileType
                 HSSFColor fontColor = font.GetHSSFColor((HSSFWorkbook)cell.Sheet.Workbook);
                 if (fontColor != null)
                 {
-                    short[] rgb = fontColor.GetTriplet();
+                    byte[] rgb = fontColor.GetTriplet();
                     region.TextColor = Color.FromArgb(rgb[0], rgb[1], rgb[2]);
                 }
 
@@ -476,12 +476,12 @@ namespace ExcelFileType
                 {
                     ((IRegionFormatable)region).Italic = font.IsItalic;
                     ((IRegionFormatable)region).Bold = font.Boldweight == (short)FontBoldWeight.Bold;
-                    ((IRegionFormatable)region).Underline = font.Underline != (byte)FontUnderlineType.None;
+                    ((IRegionFormatable)region).Underline = font.Underline != FontUnderlineType.None;
                 }
 
-                if (style.FillPattern != NPOI.SS.UserModel.FillPatternType.NoFill)
+                if (style.FillPattern != NPOI.SS.UserModel.FillPattern.NoFill)
                 {
-                    short[] rgb = ((HSSFColor)style.FillForegroundColorColor).GetTriplet();
+                    byte[] rgb = ((HSSFColor)style.FillForegroundColorColor).GetTriplet();
                     region.BackColor = Color.FromArgb(rgb[0], rgb[1], rgb[2]);
                 }
 
@@ -538,10 +538,10 @@ namespace ExcelFileType
                     // A math region is split at the first "=" and, failing that, at the first ":".
                     // The left side goes in one cell and the right side in the next. Braces become
                     // parentheses on the right side.
-                    int indOp = Expression.IndexOf(region.Terms, new[] { new Term("=", TermType.Operator, 2) });
+                    int indOp = SMath.Manager.Expression.IndexOf(region.Terms, new[] { new Term("=", TermType.Operator, 2) });
                     if (indOp != -1)
                     {
-                        terms = Expression.Split(region.Terms, indOp);
+                        terms = SMath.Manager.Expression.Split(region.Terms, indOp);
                         string left = Converter.ToStringStandard(terms[0]);
                         string right = Converter.ToStringStandard(terms[1]).Replace("{", "(").Replace("}", ")");
                         cell1.SetCellValue(left);
@@ -549,10 +549,10 @@ namespace ExcelFileType
                     }
                     else
                     {
-                        indOp = Expression.IndexOf(region.Terms, new[] { new Term(":", TermType.Operator, 2) });
+                        indOp = SMath.Manager.Expression.IndexOf(region.Terms, new[] { new Term(":", TermType.Operator, 2) });
                         if (indOp != -1)
                         {
-                            terms = Expression.Split(region.Terms, indOp);
+                            terms = SMath.Manager.Expression.Split(region.Terms, indOp);
                             string left = Converter.ToStringStandard(terms[0]);
                             string right = Converter.ToStringStandard(terms[1]).Replace("{", "(").Replace("}", ")");
                             cell1.SetCellValue(left);
@@ -588,7 +588,7 @@ namespace ExcelFileType
                         anchor = new XSSFClientAnchor(0, 0, 0, 0, 0, indexrow, 2, indexrow + countLine);
                     }
                     // Anchor type 2 lets the picture move with cells without resizing with them.
-                    anchor.AnchorType = 2;
+                    anchor.AnchorType = AnchorType.MoveDontResize;
                     using (MemoryStream ms = new MemoryStream())
                     {
                         bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
@@ -616,7 +616,7 @@ namespace ExcelFileType
             font.FontHeightInPoints = (short)region.FontHeight;
             ICellStyle style = book.CreateCellStyle();
             style.SetFont(font);
-            style.FillPattern = FillPatternType.SolidForeground;
+            style.FillPattern = FillPattern.SolidForeground;
 
             style.BorderLeft = style.BorderRight = style.BorderTop = style.BorderBottom = region.Border ? NPOI.SS.UserModel.BorderStyle.Thin : NPOI.SS.UserModel.BorderStyle.None;
 
@@ -635,7 +635,7 @@ namespace ExcelFileType
                     ((XSSFCellStyle)style).SetFillForegroundColor(color);
                 }
                 else
-                    style.FillPattern = FillPatternType.NoFill;
+                    style.FillPattern = FillPattern.NoFill;
                 if (region is IRegionFormatable)
                 {
                 }
@@ -648,22 +648,22 @@ namespace ExcelFileType
                 HSSFColor color = palette.FindColor(0, 0, 0);
                 if (region.TextColor.R != 0 || region.TextColor.G != 0 || region.TextColor.B != 0)
                     color = palette.FindSimilarColor(region.TextColor.R, region.TextColor.G, region.TextColor.B);
-                font.Color = color.GetIndex();
+                font.Color = color.Indexed;
 
                 if (region.BackColor.R != 255 || region.BackColor.G != 255 || region.BackColor.B != 255)
                 {
                     color = palette.FindSimilarColor(region.BackColor.R, region.BackColor.G, region.BackColor.B);
-                    style.FillForegroundColor = color.GetIndex();
+                    style.FillForegroundColor = color.Indexed;
                 }
                 else
-                    style.FillPattern = FillPatternType.NoFill;
+                    style.FillPattern = FillPattern.NoFill;
 
 
                 if (region is IRegionFormatable)
                 {
                     font.IsItalic = ((IRegionFormatable)region).Italic;
                     font.Boldweight = ((IRegionFormatable)region).Bold ? (short)FontBoldWeight.Bold : (short)FontBoldWeight.Normal;
-                    font.Underline = ((IRegionFormatable)region).Underline ? (byte)FontUnderlineType.Single : (byte)FontUnderlineType.None;
+                    font.Underline = ((IRegionFormatable)region).Underline ? FontUnderlineType.Single : FontUnderlineType.None;
                 }
             }
 
