@@ -34,8 +34,8 @@ namespace Worksheet
 			view.DropDownItems.Add("As form", null, (s, e) => ShowViewer());
 			menu.Items.AddRange(new ToolStripItem[] { file, insertMenu, view });
 			sheet.Dock = DockStyle.Fill;
-			sheet.MouseDown += SheetMouse;
-			sheet.MouseUp += SheetMouse;
+			sheet.MouseDown += (s, e) => SheetMouse(e, true);
+			sheet.MouseUp += (s, e) => SheetMouse(e, false);
 			sheet.Paint += SheetPaint;
 			Controls.Add(sheet);
 			Controls.Add(menu);
@@ -114,7 +114,7 @@ namespace Worksheet
 		}
 
 		/// <summary>Hands the mouse to the region under it, in that region's coordinates.</summary>
-		void SheetMouse(object sender, MouseEventArgs e)
+		void SheetMouse(MouseEventArgs e, bool down)
 		{
 			RegionBase hit = null;
 			var regions = new RegionsEnumerator(document.Regions) { FilterInvisible = true };
@@ -126,7 +126,6 @@ namespace Worksheet
 			if (hit == null) { sheet.Invalidate(); return; }
 			hit.Focused = true;
 			var local = new MouseEventArgs(e.Button, e.Clicks, e.X - hit.Location.X, e.Y - hit.Location.Y, e.Delta);
-			bool down = e.Button != MouseButtons.None && sheet.Capture;
 			if (e.Button == MouseButtons.Right && down)
 				ShowContextMenu(hit, e.Location);
 			else if (down)
