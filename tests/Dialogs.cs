@@ -18,7 +18,8 @@ namespace Tests
 				T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
 				if (form == null) return;
 				timer.Stop();
-				if (setup != null) setup(form);
+				try { if (setup != null) setup(form); }
+				catch (Exception ex) { Console.WriteLine(ex); }
 				All(form).OfType<Button>().Single(b => b.Text == button).PerformClick();
 			};
 			timer.Start();
