@@ -212,5 +212,86 @@ namespace Tests
 			document.Evaluate();
 			Assert.Equal("sel=mat(1,0,1,3,1)", Result);
 		}
+	
+		[Fact]
+		public void SetDataWalksTheInputColumnAndClearsTicksOnlyWhenTheCountChanges()
+		{
+			CheckBoxList list = Sheet();
+			ClickItem(list, 2);
+			list.InputColumn = 2;
+			document.Evaluate();
+			Assert.Equal(new[] { "\"a\"", "\"b\"", "\"c\"" }, Items(list));
+			Assert.Equal(new[] { 2 }, list.CheckedIndices);
+			list.InputColumn = 5;
+			document.Evaluate();
+			Assert.Equal(new[] { "1.23456", "2", "3" }, Items(list));
+			document.Regions.OfType<MathRegion>().First().OnCommandSend(Converter.ToTerms("M:mat(1,2,2,1)"));
+			document.Evaluate();
+			Assert.Equal(new[] { "1", "2" }, Items(list));
+			Assert.Empty(list.CheckedIndices);
+			Assert.Equal(1, list.SplitEvery);
+		}
+
+		[Fact]
+		public void NumbersFollowTheNumericSettings()
+		{
+			CheckBoxList list = Sheet("mat(1234.5678,0.000012,2,3,1)");
+			var cases = new[]
+			{
+				Tuple.Create(OptimizationType.Numeric, 2, 15, 0, false, new[] { "1234.57", "0", "2" }),
+				Tuple.Create(OptimizationType.Numeric, 3, 3, 0, true, new[] { "1.235*10^3", "1.200*10^(-5)", "2.000" }),
+				Tuple.Create(OptimizationType.Numeric, 2, 15, 3, false, new[] { "1230", "0.000012", "2" }),
+				Tuple.Create(OptimizationType.Symbolic, 2, 15, 0, false, new[] { "1234.5678", "0.000012", "2" }),
+			};
+			foreach (var c in cases)
+			{
+				list.NumOptimization = c.Item1;
+				list.NumDecimalPlaces = c.Item2;
+				list.NumExponentialThreshold = c.Item3;
+				list.NumSignificantFigures = c.Item4;
+				list.NumTrailingZeros = c.Item5;
+				document.Evaluate();
+				Assert.Equal(c.Item6, Items(list));
+			}
+		}
+
+		[Fact]
+		public void ClicksMapToItemsBySplitAndLayout()
+		{
+			CheckBoxList list = Sheet("mat(1,2,3,4,5,5,1)");
+			list.DefaultSplit = 2;
+			list.SplitEvery = 2;
+			list.UpdateSize();
+			int column = list.Size.Width / 2 + 10;
+			foreach (var c in new[] { Tuple.Create(Orientation.Vertical, column, 51, 4), Tuple.Create(Orientation.Vertical, 20, 81, 5), Tuple.Create(Orientation.Horizontal, 20, 51, 2), Tuple.Create(Orientation.Vertical, column, 81, 0) })
+			{
+				list.Layout = c.Item1;
+				list.UpdateSize();
+				list.CheckedIndices.Clear();
+				System.Threading.Thread.Sleep(SystemInformation.DoubleClickTime + 50);
+				Application.DoEvents();
+				Click(list, c.Item2, c.Item3);
+				Assert.Equal(new[] { c.Item4 }.Where(i => i > 0), list.CheckedIndices);
+			}
+		}
+
+		[Fact]
+		public void FromXmlWithoutMarkTypeKeepsTheMarks()
+		{
+			CheckBoxList list = Sheet();
+			var xml = "<checkboxlist input=\"M\" inputColumn=\"1\" output=\"Default\" outputColumn=\"2\" font=\"Arial, 10pt\" layout=\"Horizontal\" split=\"0\""
+				+ " optimization=\"Numeric\" decimalPlaces=\"4\" exponentialThreshold=\"15\" significantFigures=\"0\" fractions=\"Off\" trailingZeros=\"false\" overrideDP=\"true\">"
+				+ "\n<ul>\n<li checked=\"true\">7</li>\n<li checked=\"false\">8</li>\n</ul>\n<name>picked</name>\n</checkboxlist>";
+			list.CheckedMarks = CheckBoxListCanvas.MarkType.CossX;
+			list.CheckedIndices.Clear();
+			using (var reader = new System.Xml.XmlTextReader(new StringReader(xml)))
+			{
+				reader.MoveToContent();
+				list.FromXml(reader, new FileParsingContext());
+			}
+			Assert.Equal(CheckBoxListCanvas.MarkType.CossX, list.CheckedMarks);
+			Assert.Equal(new object[] { "picked", Orientation.Horizontal, 2, 4, 1 }, new object[] { list.Terms[0].Text, list.Layout, list.SplitEvery, list.NumDecimalPlaces, list.CheckedIndices.Single() });
+			Assert.Equal(new[] { "7", "8" }, Items(list));
+		}
 	}
 }
