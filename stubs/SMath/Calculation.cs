@@ -392,8 +392,7 @@ namespace SMath.Math.Numeric
 			decimals = System.Math.Max(0, System.Math.Min(decimals, 15));
 			double rounded = System.Math.Round(number, decimals, MidpointRounding.AwayFromZero);
 			string text = trailingZeros ? rounded.ToString("F" + decimals, CultureInfo.InvariantCulture)
-				: decimals < 15 ? rounded.ToString("0." + new string('#', decimals), CultureInfo.InvariantCulture)
-				: rounded.ToString("G15", CultureInfo.InvariantCulture);
+				: rounded.ToString("0." + new string('#', decimals), CultureInfo.InvariantCulture);
 			return text.Replace('.', GlobalParams.DecimalSymbol);
 		}
 
