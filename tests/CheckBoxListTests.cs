@@ -130,11 +130,15 @@ namespace Tests
 				Dialogs.Find<NumericUpDown>(f, "numericUpDown301").Value = 2;
 				document.Evaluate();
 				preview = Items(list)[0];
+				Dialogs.Find<NumericUpDown>(f, "numericUpDown101").Value = 2;
+				Dialogs.Find<ComboBox>(f, "comboBox102").SelectedIndex = 1;
+				document.Evaluate();
 			});
 			ClickItem(list, 1);
 			Click(list, 20, 21);
 			Assert.Equal("1.23", preview);
-			Assert.Equal(new object[] { Orientation.Vertical, 1, 15, "1.23456" }, new object[] { list.Layout, list.DefaultSplit, list.NumDecimalPlaces, Items(list)[0] });
+			Assert.Equal(new object[] { Orientation.Vertical, 1, 15, "1.23456", 1, CheckBoxList.OutputChoiches.Default },
+				new object[] { list.Layout, list.DefaultSplit, list.NumDecimalPlaces, Items(list)[0], list.InputColumn, list.Output });
 			Assert.Equal(size, list.Size);
 		}
 

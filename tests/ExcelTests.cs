@@ -154,7 +154,7 @@ namespace Tests
 				ICellStyle style = sheet.GetRow(0).GetCell(0).CellStyle;
 				Assert.Equal(BorderStyle.Thin, style.BorderTop);
 				Assert.Equal(extension == ".xls", style.GetFont(book).IsBold);
-				Assert.Equal(1, book.GetAllPictures().Count);
+				Assert.Single(book.GetAllPictures());
 			}
 		}
 

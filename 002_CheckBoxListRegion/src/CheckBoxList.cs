@@ -356,6 +356,9 @@ namespace CheckBoxListRegion
                         // The dialog receives this region, so cancelling restores the list and
                         // number settings from its backup and re-evaluates.
                         SelectedItemName = dlg.RegionBackup.SelectedItemName;
+                        InputColumn = dlg.RegionBackup.InputColumn;
+                        Output = dlg.RegionBackup.Output;
+                        OutputColumn = dlg.RegionBackup.OutputColumn;
                         CheckedIndices = dlg.RegionBackup.CheckedIndices;
                         Layout = dlg.RegionBackup.Layout;
                         DefaultSplit = dlg.RegionBackup.DefaultSplit;
