@@ -272,8 +272,8 @@ namespace SMath.Math
 		}
 
 		public string Text { get; private set; }
-		public double Size { get; private set; }
-		public MItem Units { get; private set; }
+		internal double Size { get; private set; }
+		internal MItem Units { get; private set; }
 
 		public static bool TryGetCurrentUnit(string name, out UnitDefinition definition)
 		{
@@ -290,9 +290,9 @@ namespace SMath.Math.Symbolic
 		static readonly string[] names = { "'m", "'kg", "'s" };
 		readonly int[] powers;
 
-		public MItem(int metre, int kilogram, int second) { powers = new[] { metre, kilogram, second }; }
+		internal MItem(int metre, int kilogram, int second) { powers = new[] { metre, kilogram, second }; }
 
-		public MItem Multiply(MItem other, int times)
+		internal MItem Multiply(MItem other, int times)
 		{
 			return new MItem(powers[0] + times * other.powers[0], powers[1] + times * other.powers[1], powers[2] + times * other.powers[2]);
 		}
@@ -306,7 +306,7 @@ namespace SMath.Math.Symbolic
 		public override int GetHashCode() { return powers[0] * 100 + powers[1] * 10 + powers[2]; }
 
 		/// <summary>Appends the units to the terms of a number: each base unit multiplied or divided in.</summary>
-		public void AppendTo(List<Term> terms)
+		internal void AppendTo(List<Term> terms)
 		{
 			for (int i = 0; i < powers.Length; i++)
 			{

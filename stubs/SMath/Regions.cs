@@ -10,7 +10,7 @@ using SMath.Math;
 
 namespace SMath.Control
 {
-	public enum ElementPosition { Above, Top, Below }
+	public enum ElementPosition { Above, Top }
 
 	public interface IRegionFormatable
 	{

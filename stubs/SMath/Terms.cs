@@ -304,7 +304,7 @@ namespace SMath.Manager
 	public static class Expression
 	{
 		/// <summary>The index of the first term of the operand that ends at <paramref name="end"/>.</summary>
-		public static int OperandStart(Term[] terms, int end)
+		static int OperandStart(Term[] terms, int end)
 		{
 			int need = 1;
 			int i = end + 1;

@@ -44,9 +44,10 @@ namespace Worksheet
 			if (path != null) Open(path);
 		}
 
-		static void Ask(FileDialog dialog, Action<string> action)
+		void Ask(FileDialog dialog, Action<string> action)
 		{
-			dialog.Filter = "Worksheets and Excel files|*.xml;*.xls;*.xlsx|All files|*.*";
+			dialog.Filter = string.Join("|", new[] { "Worksheets|*.xml" }.Concat(host.PluginsOf<IPluginHandleFileTypes>().SelectMany(p => p.FileTypesHandled)
+				.Select(f => f.Description + "|" + string.Join(";", f.Extensions.Select(x => "*" + x)))));
 			if (dialog.ShowDialog() == DialogResult.OK) action(dialog.FileName);
 		}
 
