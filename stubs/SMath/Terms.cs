@@ -2,7 +2,6 @@
 // the helpers on postfix arrays, written from what the plug-ins call.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 using SMath.Math;
 

@@ -2,7 +2,6 @@
 // mouse, shows the plug-ins' menus and evaluates the sheet whenever a region asks.
 using System;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using SMath.Control;
