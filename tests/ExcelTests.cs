@@ -86,11 +86,11 @@ namespace Tests
 		public void UnitsAttachToDefinitionsAndEvaluationsAndDivideLaterReferences()
 		{
 			string title;
-			string path = Book(".xlsx", new[] { "4", "kN/m**2" }, new[] { "2", "m" }, new[] { "=A1*A2", "kN/m" });
-			Assert.Equal(new[] { "A1:4", "kN/m**2", "A2:2", "m", "A3:A1*A2", "A3=8", "kN/m" }, Shown(Open(path, false, false, false, false, out title)));
+			string path = Book(".xlsx", new[] { "4", "kN/m**2" }, new[] { "2", "m" }, new[] { "=A1*A2", "kN/m" }, new[] { "=ROUND(SQRT(A2*A2*A2*A2),3)", "m**2" });
+			Assert.Equal(new[] { "A1:4", "kN/m**2", "A2:2", "m", "A3:A1*A2", "A3=8", "kN/m", "A4:round(sqrt(A2*A2*A2*A2),3)", "A4=4", "m**2" }, Shown(Open(path, false, false, false, false, out title)));
 			Document document = Open(path, true, false, false, false, out title);
-			Assert.Equal(new[] { "A1:4*'kN/'m^2", "A2:2*'m", "A3:A1/1000*A2", "A3=0.008@'kN/'m" }, Shown(document));
-			var evaluation = (MathRegion)document.Regions.Last();
+			Assert.Equal(new[] { "A1:4*'kN/'m^2", "A2:2*'m", "A3:A1/1000*A2", "A3=0.008@'kN/'m", "A4:round(sqrt(A2*A2*A2*A2),3)", "A4=4@'m^2" }, Shown(document));
+			var evaluation = (MathRegion)document.Regions.ElementAt(3);
 			Assert.Equal(Converter.ToTerms("'kN/'m").Select(t => t.Text), evaluation.Units.Select(t => t.Text));
 		}
 

@@ -184,9 +184,9 @@ namespace SMath.Math
 				case "*": return new Value { Number = x * y, Units = a[0].Units.Multiply(a[1].Units, 1) };
 				case "/": return new Value { Number = x / y, Units = a[0].Units.Multiply(a[1].Units, -1) };
 				case "^":
-					if (!a[1].Units.Equals(Constants.One) || (!a[0].Units.Equals(Constants.One) && y != System.Math.Round(y)))
-						throw new MathException(Errors.IncompatibleUnits);
-					return new Value { Number = System.Math.Pow(x, y), Units = Constants.One.Multiply(a[0].Units, (int)y) };
+					MItem units = a[1].Units.Equals(Constants.One) ? a[0].Units.Power(y) : null;
+					if (units == null) throw new MathException(Errors.IncompatibleUnits);
+					return new Value { Number = System.Math.Pow(x, y), Units = units };
 				default: throw new MathException(Errors.InvalidSyntax);
 			}
 		}
@@ -295,6 +295,14 @@ namespace SMath.Math.Symbolic
 		internal MItem Multiply(MItem other, int times)
 		{
 			return new MItem(powers[0] + times * other.powers[0], powers[1] + times * other.powers[1], powers[2] + times * other.powers[2]);
+		}
+
+		/// <summary>The units to a power, or null when a base unit would not keep a whole power.</summary>
+		internal MItem Power(double times)
+		{
+			double[] result = powers.Select(p => p * times).ToArray();
+			if (result.Any(p => p != System.Math.Round(p))) return null;
+			return new MItem((int)result[0], (int)result[1], (int)result[2]);
 		}
 
 		public override bool Equals(object obj)
