@@ -15,6 +15,8 @@ namespace Worksheet
 		readonly Sheet sheet = new Sheet();
 		readonly ToolStripMenuItem insertMenu = new ToolStripMenuItem("Insert");
 		Document document;
+		/// <summary>How many evaluations the document has asked for.</summary>
+		int requests;
 
 		public MainForm(Host host, string path)
 		{
@@ -62,7 +64,7 @@ namespace Worksheet
 			document = opened;
 			Text = title;
 			document.Changed += (s, e) => sheet.Invalidate();
-			document.EvaluationRequested += (s, e) => BeginInvoke(new Action(() => { if (document.EvaluationPending) document.Evaluate(); }));
+			document.EvaluationRequested += (s, e) => { requests++; BeginInvoke(new Action(() => { if (document.EvaluationPending) document.Evaluate(); })); };
 			sheet.Invalidate();
 		}
 
@@ -124,6 +126,7 @@ namespace Worksheet
 				if (new Rectangle(regions.Current.Location, regions.Current.Size).Contains(e.Location)) hit = regions.Current;
 			}
 			if (hit == null) { sheet.Invalidate(); return; }
+			int before = requests;
 			hit.Focused = true;
 			var local = new MouseEventArgs(e.Button, e.Clicks, e.X - hit.Location.X, e.Y - hit.Location.Y, e.Delta);
 			if (e.Button == MouseButtons.Right && down)
@@ -135,7 +138,8 @@ namespace Worksheet
 				hit.OnMouseDown(local);
 			}
 			else hit.OnMouseUp(local);
-			if (document.EvaluationPending) document.Evaluate();
+			// A request made during the event is served after it, even if a dialog's loop already served it.
+			if (document.EvaluationPending || requests != before) document.Evaluate();
 			sheet.Invalidate();
 		}
 
