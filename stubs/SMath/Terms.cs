@@ -223,17 +223,11 @@ namespace SMath.Manager
 					|| token[0] == GlobalParams.DecimalSymbol);
 			}
 
+			/// <summary>The precedence of a binary operator, or -1 for any other token.</summary>
 			static int Binary(string token)
 			{
-				switch (token)
-				{
-					case "@": return 0;
-					case ":": case "=": return 1;
-					case "+": case "-": return 2;
-					case "*": case "/": return 3;
-					case "^": return 5;
-					default: return -1;
-				}
+				int prec = token == null ? 9 : Precedence(new Term(token, TermType.Operator, 2));
+				return prec == 9 ? -1 : prec;
 			}
 
 			void Expression(int minPrec)
