@@ -73,13 +73,14 @@ namespace ExcelFileType
             opt.cbDescriptions.Checked = tryToDefineVariablesDescription;
             opt.cbCollapsedArea.Checked = moveEquationsToCollapsedArea;
             opt.cbWorksheetTitle.Checked = useFirstStringAsDocTitle;
-            if (opt.ShowDialog() == DialogResult.Cancel) return false;
+            if (opt.ShowDialog() == DialogResult.Cancel) { opt.Dispose(); return false; }
             tryToDefineUnits = opt.cbUnits.Checked;
             tryToDefineVariablesDescription = opt.cbDescriptions.Checked;
             moveEquationsToCollapsedArea = opt.cbCollapsedArea.Checked;
             useFirstStringAsDocTitle = opt.cbWorksheetTitle.Checked;
 
             ISheet Sheet = book.GetSheetAt(opt.cbWorksheets.SelectedIndex);
+            opt.Dispose();
 
             // Holds the region placed for each cell so that a unit string can find the number or
             // formula to its left. Columns are capped at 255, and IndexToAdress only builds one-
@@ -574,7 +575,7 @@ namespace ExcelFileType
                     int countLine = (int)Math.Ceiling(bitmap.Height / line) + 1;
                     for (int i = 0; i < countLine; i++)
                     {
-                        sheet.CreateRow(indexrow).CreateCell(indexcol);
+                        sheet.CreateRow(indexrow + i).CreateCell(indexcol);
                     }
                     IClientAnchor anchor = null;
                     if (book is HSSFWorkbook)
@@ -595,6 +596,7 @@ namespace ExcelFileType
                         var picture = drawing.CreatePicture(anchor, book.AddPicture(ms.ToArray(), NPOI.SS.UserModel.PictureType.PNG));
                         picture.Resize();
                     }
+                    bitmap.Dispose();
                     indexrow += countLine;
                 }
             }
