@@ -326,7 +326,7 @@ namespace CheckBoxListRegion
         public void CalculateCellsSizes()
         {
             // The 1x1 bitmap exists only to supply a Graphics object for MeasureString.
-            using (Graphics g = Graphics.FromImage(new Bitmap(1, 1))) { 
+            using (Bitmap bitmap = new Bitmap(1, 1)) using (Graphics g = Graphics.FromImage(bitmap)) { 
                 int rows, cols;
                 if (Layout == Orientation.Vertical)
                 {
@@ -394,6 +394,7 @@ namespace CheckBoxListRegion
                         // Width is reduced by 6, which offsets the -2 shift used when drawing at
                         // 27 + gox.
                         entrySize = new Size(placeholderRegion.Size.Width - 6, eSize);
+                        placeholderRegion.Dispose();
                     }
 
                     if (entrySize.Width > ColsWidth[targetCol])

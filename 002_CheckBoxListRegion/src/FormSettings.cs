@@ -99,6 +99,7 @@ namespace CheckBoxListRegion {
 				RegionPreview.TextFont = dialog.Font;
 				RegionPreview.UpdateSize();
 			}
+			dialog.Dispose();
 		}
 		
 		void ComboBox301SelectedIndexChanged(object sender, EventArgs e) {
