@@ -796,7 +796,7 @@ namespace CheckBoxListRegion
                     // definitions.
                     cb.Tag = i + 1;
                     
-                    cb.CheckedChanged += (param0, param1) =>
+                    cb.CheckedChanged += (sender, e) =>
                     {
                         if (cb.Checked)
                         {

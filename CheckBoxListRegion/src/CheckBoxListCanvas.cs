@@ -68,16 +68,16 @@ namespace CheckBoxListRegion
             // source. The Term arrays themselves are shared between the two.
             ListValues = new List<Term[]>(region.ListValues.ToArray());
             CheckedIndices = new List<int>(region.CheckedIndices.ToArray());
-            Layout = (Orientation)Enum.Parse(typeof(Orientation), region.Layout.ToString());
-            DefaultSplit = int.Parse(region.DefaultSplit.ToString());
-            SplitEvery = int.Parse(region.SplitEvery.ToString());
+            Layout = region.Layout;
+            DefaultSplit = region.DefaultSplit;
+            SplitEvery = region.SplitEvery;
             ColsWidth = (int[])region.ColsWidth.Clone();
             RowsHeight = (int[])region.RowsHeight.Clone();
             MouseOverIndex = 0;
             TextFont = region.TextFont;
-            ControlSize = new Size(region.ControlSize.Width, region.ControlSize.Height);
-            Size = new Size(ControlSize.Width, ControlSize.Height);
-            CheckedMarks = (MarkType)Enum.Parse(typeof(MarkType), region.CheckedMarks.ToString());
+            ControlSize = region.ControlSize;
+            Size = ControlSize;
+            CheckedMarks = region.CheckedMarks;
             ValueSF.Alignment = StringAlignment.Near;
             ValueSF.LineAlignment = StringAlignment.Center;
         }
@@ -333,11 +333,11 @@ namespace CheckBoxListRegion
                     cols = SplitEvery;
                     // With SplitEvery 2 and 5 items in the Vertical layout, there are 2 columns
                     // and ceil(5/2) = 3 rows. SplitEvery must not be zero.
-                    rows = (int)Math.Ceiling((double)ListValues.Count / (double)SplitEvery);
+                    rows = (int)Math.Ceiling((double)ListValues.Count / SplitEvery);
                 }
                 else {
                     rows = SplitEvery;
-                    cols = (int)Math.Ceiling((double)ListValues.Count / (double)SplitEvery);
+                    cols = (int)Math.Ceiling((double)ListValues.Count / SplitEvery);
                 }
 
                 RowsHeight = new int[rows];
@@ -367,11 +367,10 @@ namespace CheckBoxListRegion
                     Size entrySize = new Size();
                     if (ListValues[i].Length == 1 && ListValues[i][0].Text.StartsWith("\""))
                     {
-                        string std = string.Empty;
-                        std = ListValues[i][0].Text.Substring(1, ListValues[i][0].Text.Length - 2);
+                        string textToMeasure = ListValues[i][0].Text.Substring(1, ListValues[i][0].Text.Length - 2);
                         // The extra "_" adds one character of slack to the measured width. The
                         // height is floored at 30 so that short text rows still fit the box.
-                        entrySize = g.MeasureString(std + "_", TextFont).ToSize();
+                        entrySize = g.MeasureString(textToMeasure + "_", TextFont).ToSize();
                         entrySize = new Size(entrySize.Width, Math.Max(entrySize.Height, 30));
                     }
                     else {

@@ -588,7 +588,7 @@ namespace ExcelFileType
                     {
                         anchor = new XSSFClientAnchor(0, 0, 0, 0, 0, indexrow, 2, indexrow + countLine);
                     }
-                    // Anchor type 2 lets the picture move with cells without resizing with them.
+                    // The picture moves with the cells without resizing with them.
                     anchor.AnchorType = AnchorType.MoveDontResize;
                     using (MemoryStream ms = new MemoryStream())
                     {
